@@ -76,7 +76,7 @@ namespace AudioFFT
             }
             return bands;
         }
-        public static double FindMaxAmplitude(Band band, int bandWidth)
+        public static double FindMaxAmplitude(Band band, double bandWidth)
         {
             // Frequencies map to FFT bins by dividing by the per-bin width; upperIndex is clamped
             // to the last bin so a high band edge cannot index past fftPower.
@@ -87,7 +87,7 @@ namespace AudioFFT
             {
                 if (fftPower[i] > result)
                 {
-                    result += fftPower[i];
+                    result = fftPower[i];
                 }
             }
             return result;
@@ -140,10 +140,9 @@ namespace AudioFFT
         {
             List<Band> bands = GenerateBand(lineNumber);
             List<double> resultArrayTemp = new List<double>();
-            // Integer division: with 40000 Hz and a 4000-sample buffer each bin covers 10 Hz; a
-            // buffer longer than sampleRate gives 0 and the later division throws, which
-            // GetFFTData turns into a zero array.
-            int bandWidth = sampleRate / lastBuffer.Length;
+            // Each bin covers sampleRate over the zero-padded FFT length: with 40000 Hz and a
+            // 4000-sample buffer padded to 4096, about 9.77 Hz.
+            double bandWidth = FFT.FrequencyResolution(fftPower.Length, sampleRate);
             for (int i = 0; i < lineNumber; i++)
             {
                 double maxNow = FindMaxAmplitude(bands[i], bandWidth);
@@ -268,10 +267,11 @@ namespace AudioFFT
             var lastOutputDeviceObject = enumerator.GetDefaultAudioEndpoint(DataFlow.Render, Role.Multimedia);
             lastOutputDevice = lastOutputDeviceObject.ID + " " + lastOutputDeviceObject.FriendlyName;
             HandleOutDeviceChange();
-            // The returned function stops recording and reports the resulting capture state; the
-            // polling timer keeps running.
+            // The returned function stops the polling timer, so no tick restarts the capture, then
+            // stops recording and reports the resulting capture state.
             return new Func<object, Task<object>>(async (i) =>
             {
+                timer.Stop();
                 capture.StopRecording();
                 return capture.CaptureState;
             });

@@ -55,7 +55,8 @@ namespace AudioFFT.Tests
         {
             Assert.Equal(new int[10], await GetFFTData(10, 1));
 
-            Environment.SetEnvironmentVariable("AUDIOFFT_OUTPUT", WriteTone(1000));
+            string tone = WriteTone(1000);
+            Environment.SetEnvironmentVariable("AUDIOFFT_OUTPUT", tone);
             var stop = (Func<object, Task<object>>)await startup.systemAudio(null);
             int[] sharp = await WaitForPeak(5);
             Assert.Equal(255, sharp[5]);
@@ -65,11 +66,21 @@ namespace AudioFFT.Tests
 
             Environment.SetEnvironmentVariable("AUDIOFFT_OUTPUT", WriteTone(100));
             Assert.Equal(255, (await WaitForPeak(2))[2]);
+            // Bins are 40000 / 4096 Hz wide (4000 samples padded to 4096), so 1240 Hz is in band 5 (632-1262 Hz).
+            Environment.SetEnvironmentVariable("AUDIOFFT_OUTPUT", WriteTone(1240));
+            Assert.Equal(255, (await WaitForPeak(5))[5]);
+            // 2520 Hz peaks on bin 258, the edge that bands 6 and 7 share: each band's level is that bin.
+            Environment.SetEnvironmentVariable("AUDIOFFT_OUTPUT", WriteTone(2520));
+            Assert.Equal(255, (await WaitForPeak(6))[7]);
             // Silence leaves every band equal, which Normalization turns into zeros.
             Environment.SetEnvironmentVariable("AUDIOFFT_OUTPUT", WriteTone(0));
             Assert.Equal(new int[10], await WaitForPeak(-1));
 
             Assert.Equal(CaptureState.Stopping, await stop(null));
+            // After the stop, a change of device must not start the capture again.
+            Environment.SetEnvironmentVariable("AUDIOFFT_OUTPUT", tone);
+            await Task.Delay(3000);
+            Assert.Equal(new int[10], await GetFFTData(10, 1));
             Directory.Delete(folder, true);
         }
     }
