@@ -81,13 +81,15 @@ namespace AudioFFT
             // Frequencies map to FFT bins by dividing by the per-bin width; upperIndex is clamped
             // to the last bin so a high band edge cannot index past fftPower.
             int lowerIndex = (int)Math.Round(band.lowerFrequency / bandWidth);
-            int upperIndex = Math.Min((int)Math.Round(band.upperFrequency / bandWidth), fftPower.Length - 1);
+            // One array throughout, as the capture callback may replace fftPower meanwhile.
+            double[] power = fftPower;
+            int upperIndex = Math.Min((int)Math.Round(band.upperFrequency / bandWidth), power.Length - 1);
             double result = 0;
             for (int i = lowerIndex; i <= upperIndex; i++)
             {
-                if (fftPower[i] > result)
+                if (power[i] > result)
                 {
-                    result = fftPower[i];
+                    result = power[i];
                 }
             }
             return result;
@@ -192,7 +194,7 @@ namespace AudioFFT
                 try
                 {
                     // Samples are read as 16-bit little-endian integers at bytesPerSample strides.
-                    int bytesPerSample = capture.WaveFormat.BitsPerSample / 8;
+                    int bytesPerSample = ((WasapiLoopbackCapture)s).WaveFormat.BitsPerSample / 8;
                     int samples = a.BytesRecorded / bytesPerSample;
 
                     // The buffer is reallocated only when the callback delivers a different sample
@@ -241,6 +243,7 @@ namespace AudioFFT
             {
                 var outDevice = enumerator.GetDefaultAudioEndpoint(DataFlow.Render, Role.Multimedia);
                 var outId = outDevice.ID + " " + outDevice.FriendlyName;
+                outDevice.Dispose();
                 // On Windows 11 builds (10.0.22000 and later) capture is restarted on every tick
                 // regardless of device change.
                 if (version.Major == 10 && version.Build >= 22000)//Windows 11

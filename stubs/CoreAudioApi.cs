@@ -12,7 +12,7 @@ namespace NAudio.CoreAudioApi
 
     public enum Role { Multimedia }
 
-    public class MMDevice
+    public class MMDevice : IDisposable
     {
         public MMDevice(string id)
         {
@@ -20,6 +20,8 @@ namespace NAudio.CoreAudioApi
         }
         public string ID { get; }
         public string FriendlyName => Path.GetFileName(ID);
+        // A file name holds nothing to release.
+        public void Dispose() { }
     }
 
     public class MMDeviceEnumerator
