@@ -1,13 +1,9 @@
-using Microsoft.Win32;
 using NAudio.CoreAudioApi;
-using NAudio.Dmo;
 using NAudio.Wave;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Threading;
 using System.Threading.Tasks;
-using System.Windows.Forms;
 using FftSharp;
 namespace AudioFFT
 {
