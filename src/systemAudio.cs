@@ -29,7 +29,7 @@ class Band
     }
     public double lowerFrequency { get; set; }
     public double upperFrequency { get; set; }
-} ;
+}
 namespace AudioFFT
 {
     class SystemAudio
@@ -42,7 +42,7 @@ namespace AudioFFT
         public static double[] fftPower;
         public static string lastOutputDevice = "";
         public static System.Timers.Timer timer = null;
-        public static System.OperatingSystem os = System.Environment.OSVersion;
+        public static OperatingSystem os = Environment.OSVersion;
         public static Version version = os.Version;
 
         public static List<Band> GenerateBand(int frequencyBands)
@@ -204,15 +204,13 @@ namespace AudioFFT
                     {
                         lastBuffer[i] = BitConverter.ToInt16(a.Buffer, i * bytesPerSample);
                     }
-                    int capacity;
-                    for (capacity = 2; capacity * 2 <= lastBuffer.Length; capacity *= 2) ;
                     if (lastBuffer != null)
                     {
                         FftSharp.Windows.Hanning window = new FftSharp.Windows.Hanning();
                         // A Hanning window reduces spectral leakage; ZeroPad extends the buffer to
                         // a power of two as the FFT requires.
-                        System.Numerics.Complex[] spectrum1 = FFT.Forward(Pad.ZeroPad(window.Apply(lastBuffer)));
-                        fftPower = FFT.Magnitude(spectrum1);
+                        System.Numerics.Complex[] spectrum = FFT.Forward(Pad.ZeroPad(window.Apply(lastBuffer)));
+                        fftPower = FFT.Magnitude(spectrum);
                     }
                 }
                 catch
