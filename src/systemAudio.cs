@@ -72,14 +72,14 @@ namespace AudioFFT
             }
             return bands;
         }
-        public static double FindMaxAmplitude(Band band, double bandWidth)
+        public static double FindMaxAmplitude(Band band, double binWidth)
         {
             // Frequencies map to FFT bins by dividing by the per-bin width; upperIndex is clamped
             // to the last bin so a high band edge cannot index past fftPower.
-            int lowerIndex = (int)Math.Round(band.lowerFrequency / bandWidth);
+            int lowerIndex = (int)Math.Round(band.lowerFrequency / binWidth);
             // One array throughout, as the capture callback may replace fftPower meanwhile.
             double[] power = fftPower;
-            int upperIndex = Math.Min((int)Math.Round(band.upperFrequency / bandWidth), power.Length - 1);
+            int upperIndex = Math.Min((int)Math.Round(band.upperFrequency / binWidth), power.Length - 1);
             double result = 0;
             for (int i = lowerIndex; i <= upperIndex; i++)
             {
@@ -140,10 +140,10 @@ namespace AudioFFT
             List<double> resultArrayTemp = new List<double>();
             // Each bin covers sampleRate over the zero-padded FFT length: with 40000 Hz and a
             // 4000-sample buffer padded to 4096, about 9.77 Hz.
-            double bandWidth = FFT.FrequencyResolution(fftPower.Length, sampleRate);
+            double binWidth = FFT.FrequencyResolution(fftPower.Length, sampleRate);
             for (int i = 0; i < lineNumber; i++)
             {
-                double maxNow = FindMaxAmplitude(bands[i], bandWidth);
+                double maxNow = FindMaxAmplitude(bands[i], binWidth);
                 resultArrayTemp.Add(maxNow);
             }
             return Normalization(SmoothArray(resultArrayTemp.ToArray(), windowSize));
